@@ -15,7 +15,7 @@ namespace HideCompletedQuests;
 // button after the last quest tab, or the H key, switches hiding on and off; the
 // checkmark fades while completed quests are hidden. Keyboard and gamepad reach
 // the button by cycling past the last tab.
-public class HideCompletedQuestsMod : MelonMod
+public class HideCompletedQuestsModLegacy : MelonMod
 {
     internal static MelonLoader.MelonLogger.Instance Log;
 
