@@ -19,6 +19,7 @@ namespace HideCompletedQuests.Tests;
 // start from nothing as in a new start of the game, in a new working directory.
 public abstract class Game
 {
+    protected static readonly string[] Quests = { "Daily: d1* d2 d3*", "Weekly: w1 w2*", "Misc: m1* m2" };
     private static bool _inProcess;
     protected static StringWriter Output;
 
@@ -55,12 +56,12 @@ public abstract class Game
     private static string Mod(string file) => Path.Combine(AppContext.BaseDirectory, file);
 
     // The loader starts the mod, then the game loads the scene with the quest menu.
-    protected static ChallengesPanel Start(string[] quests, bool bepInEx = false)
+    protected static ChallengesPanel Start(string[] quests, bool bepInEx = false, string[] badge = null, bool localPlayer = true)
     {
         Console.SetOut(Output = new StringWriter());
         if (bepInEx) BepInEx.Chainloader.Start(Mod("HideCompletedQuests.BepInEx.dll"));
         else Loader.Start(Mod("HideCompletedQuests.dll"));
-        return Scene.Load(quests);
+        return Scene.Load(quests, badge, localPlayer);
     }
 
     protected static MelonPreferences_Entry<bool> Setting(string name) => MelonPreferences.GetEntry<bool>("HideCompletedQuests", name);

@@ -13,7 +13,6 @@ namespace HideCompletedQuests.Tests;
 // One test a job of SCOPE.md, each through the loader, the game's own methods and the mod's hooks.
 public class JobTests : Game
 {
-    private static readonly string[] Quests = { "Daily: d1* d2 d3*", "Weekly: w1 w2*", "Misc: m1* m2" };
     private const string MelonFile = "UserData/MelonPreferences.cfg";
 
     [Fact]
