@@ -8,6 +8,7 @@
 // --menu loads the mod menu (BrigadeModMenu) as if it were installed; --badge draws the quest
 // row's checkmark badge from a text grid ('#' is a bright opaque pixel).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -49,7 +50,7 @@ internal static class Program
             Console.WriteLine("> " + line);
             int frames = 1;
             try { frames = Input(menu, word); }
-            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or ArgumentException)
+            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or ArgumentException or KeyNotFoundException)
             {
                 Console.WriteLine("? " + Help);
             }

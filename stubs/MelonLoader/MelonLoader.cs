@@ -23,13 +23,11 @@ namespace MelonLoader
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
     }
 
     public abstract class MelonMod

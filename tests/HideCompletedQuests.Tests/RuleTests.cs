@@ -73,7 +73,7 @@ public class RuleTests : Game
         Assert.Equal(2, lists.Count);
         UnityEngine.Object.Destroy(List(menu, 0).gameObject);
         Setting("HideCompleted").Value = true;
-        Assert.Equal(1, lists.Count);
+        Assert.Single(lists);
         Assert.Equal("w1", Visible(menu));
     }
 
