@@ -73,18 +73,18 @@ namespace MelonLoader
     {
         private static readonly Dictionary<string, MelonPreferences_Category> Categories = new Dictionary<string, MelonPreferences_Category>();
         private static string _path;
-        internal static TomlDocument File = TomlDocument.CreateEmpty();
+        internal static TomlDocument Document = TomlDocument.CreateEmpty();
 
         internal static void Load(string path)
         {
             _path = path;
-            File = System.IO.File.Exists(path) ? TomlParser.ParseFile(path) : TomlDocument.CreateEmpty();
+            Document = File.Exists(path) ? TomlParser.ParseFile(path) : TomlDocument.CreateEmpty();
         }
 
         internal static void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            System.IO.File.WriteAllText(_path, File.SerializedValue);
+            File.WriteAllText(_path, Document.SerializedValue);
         }
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name) =>
@@ -104,7 +104,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
             var entry = new MelonPreferences_Entry<T> { Value = default_value };
-            if (MelonPreferences.File.TryGetValue(_identifier, out TomlValue table)
+            if (MelonPreferences.Document.TryGetValue(_identifier, out TomlValue table)
                 && ((TomlTable)table).TryGetValue(identifier, out TomlValue saved))
                 entry.Value = TomletMain.To<T>(saved);
             Entries[identifier] = entry;
@@ -115,7 +115,7 @@ namespace MelonLoader
         {
             var table = new TomlTable { ForceNoInline = true };
             foreach (KeyValuePair<string, MelonPreferences_Entry> entry in Entries) table.PutValue(entry.Key, entry.Value.Serialize());
-            MelonPreferences.File.Entries[_identifier] = table;
+            MelonPreferences.Document.Entries[_identifier] = table;
             MelonPreferences.Save();
         }
     }
