@@ -1,9 +1,6 @@
-using System.Collections;
 using System.IO;
 using System.Linq;
 using BrigadeModMenu;
-using HarmonyLib;
-using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
