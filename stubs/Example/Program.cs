@@ -63,7 +63,6 @@ internal static class Program
     // Does what the line says and returns the number of frames to run.
     private static int Input(ChallengesPanel menu, string[] word)
     {
-        GameObject checkmark = Checkmark();
         switch (word[0])
         {
             case "open": menu.Open(); break;
@@ -75,6 +74,7 @@ internal static class Program
             case "away": Mouse.current.position.Move(new Vector2(-1000f, -1000f)); break;
             case "hover":
             case "click":
+                GameObject checkmark = Checkmark();
                 if (checkmark == null) { Console.WriteLine("no checkmark to point at"); break; }
                 Mouse.current.position.Move(checkmark.transform.position);
                 if (word[0] == "click") Mouse.current.leftButton.Press();
