@@ -212,10 +212,8 @@ public class HideCompletedQuestsModLegacy : MelonMod
     {
         foreach (var pair in new List<KeyValuePair<nint, ChallengeCategoryPanel>>(CategoryPanels))
         {
-            nint key;
-            ChallengeCategoryPanel panel;
-            key = pair.Key;
-            panel = pair.Value;
+            nint key = pair.Key;
+            ChallengeCategoryPanel panel = pair.Value;
             // Panels that compare equal to null are removed from the map.
             if (panel == null) { CategoryPanels.Remove(key); continue; }
             try { Apply(panel); }
