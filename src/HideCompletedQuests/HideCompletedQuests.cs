@@ -17,7 +17,7 @@ namespace HideCompletedQuests;
 // the button by cycling past the last tab.
 public class HideCompletedQuestsModLegacy : MelonMod
 {
-    internal static MelonLoader.MelonLogger.Instance Log;
+    internal static MelonLogger.Instance Log;
 
     private static MelonPreferences_Category _category;
     internal static MelonPreferences_Entry<bool> HideCompleted;
@@ -357,7 +357,7 @@ internal static partial class ToggleButton
     }
 
     // The selection found when the checkmark took focus, restored when it leaves.
-    private static UnityEngine.GameObject _previousSelection;
+    private static GameObject _previousSelection;
 
     internal static void RefreshVisibility()
     {

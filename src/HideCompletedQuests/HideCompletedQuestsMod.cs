@@ -218,7 +218,7 @@ namespace HideCompletedQuests
                 if (!_menu.isOpen || !_menu.isActiveAndEnabled) return;
                 bool pressed = _hasMenu
                     ? ToggleKey.WasPressed()
-                    : UnityEngine.InputSystem.Keyboard.current?.hKey.wasPressedThisFrame == true;
+                    : Keyboard.current?.hKey.wasPressedThisFrame == true;
                 if (pressed) Toggle();
             }
             catch { _menu = null; }
