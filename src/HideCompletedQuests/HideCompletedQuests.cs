@@ -234,17 +234,17 @@ public class HideCompletedQuestsModLegacy : MelonMod
         while (enumerator.MoveNext())
         {
             var pair = enumerator.Current;
-            ChallengeProgressPanel pieces = pair.Value;
+            ChallengeProgressPanel row = pair.Value;
             ChallengeConfiguration config = pair.Key;
-            if (pieces == null || config == null) continue;
+            if (row == null || config == null) continue;
             // A row is kept when hiding is off, when there is no challenge manager, or when its
             // quest is not completed.
             bool keep = !hide || manager == null || !manager.IsCompleted(config.Id);
             // Only rows whose state differs are touched, so the layout is rebuilt only when
             // something actually changed.
-            if (pieces.gameObject.activeSelf != keep)
+            if (row.gameObject.activeSelf != keep)
             {
-                pieces.gameObject.SetActive(keep);
+                row.gameObject.SetActive(keep);
                 changed = true;
             }
         }

@@ -269,17 +269,17 @@ namespace HideCompletedQuests
 
             foreach (var pair in map)
             {
-                ChallengeProgressPanel go = pair.Value;
+                ChallengeProgressPanel row = pair.Value;
                 ChallengeConfiguration cfg = pair.Key;
-                if (go == null || cfg == null) continue;
+                if (row == null || cfg == null) continue;
                 // With hide off, or with no challenge manager, every quest is shown. Only a
                 // completed quest while hide is on becomes hidden.
                 bool visible = !hide || manager == null || !manager.IsCompleted(cfg.Id);
                 // Only real state changes set the changed flag, so the layout rebuild is skipped
                 // when nothing moved.
-                if (go.gameObject.activeSelf != visible)
+                if (row.gameObject.activeSelf != visible)
                 {
-                    go.gameObject.SetActive(visible);
+                    row.gameObject.SetActive(visible);
                     changed = true;
                 }
             }
