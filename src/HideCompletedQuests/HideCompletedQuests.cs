@@ -568,8 +568,8 @@ internal static partial class ToggleButton
                 if (carved[i]) { topY = Mathf.Max(topY, y); botY = Mathf.Min(botY, y); }
             }
             // Split the pocket by height into one band per shade.
-            var carve = new bool[BandShades.Length][];
-            for (int i = 0; i < carve.Length; i++) carve[i] = new bool[w * h];
+            var bands = new bool[BandShades.Length][];
+            for (int i = 0; i < bands.Length; i++) bands[i] = new bool[w * h];
             float span = Mathf.Max(1f, topY - botY + 1f);
             for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
             {
@@ -579,18 +579,18 @@ internal static partial class ToggleButton
                 // in band 0, while the bottom row gives 0.975 and lands in band 3. The Min keeps
                 // the index inside the array.
                 float depth = (topY - y + 0.5f) / span;   // 0 at the top, 1 at the bottom
-                carve[Mathf.Min(carve.Length - 1, (int)(depth * carve.Length))][i] = true;
+                bands[Mathf.Min(bands.Length - 1, (int)(depth * bands.Length))][i] = true;
             }
 
             float ppu = source.pixelsPerUnit;
             var masks = new Masks
             {
-                Bands = new Sprite[carve.Length],
+                Bands = new Sprite[bands.Length],
                 Badge = MaskSprite(Crop(mark, w, pad, sw, sh), sw, sh, ppu),
                 Scale = (float)w / sw,
             };
-            for (int i = 0; i < carve.Length; i++)
-                masks.Bands[i] = MaskSprite(carve[i], w, h, ppu);
+            for (int i = 0; i < bands.Length; i++)
+                masks.Bands[i] = MaskSprite(bands[i], w, h, ppu);
             return masks;
         }
         catch (Exception e)
